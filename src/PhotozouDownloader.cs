@@ -84,7 +84,7 @@ namespace PhotozouDownloader
 			// call must be cleared before adding new parameters.
 			webClient.QueryString.Clear();
 			webClient.QueryString.Add("user_id", userid); // URLのQuery文字列に追加
-			byte[] binary = webClient.DownloadData("http://api.photozou.jp/rest/user_info");
+			byte[] binary = webClient.DownloadData(api_url + "user_info");
 			string xml = Encoding.UTF8.GetString(binary);
 			
 			//XML解析
@@ -107,7 +107,7 @@ namespace PhotozouDownloader
 			webClient.QueryString.Add("album_id", albumid); // URLのQuery文字列に追加
 			webClient.QueryString.Add("user_id", userid); // URLのQuery文字列に追加
 			webClient.QueryString.Add("limit", "1000"); // URLのQuery文字列に追加
-			byte[] binary = webClient.DownloadData("http://api.photozou.jp/rest/photo_list_public");
+			byte[] binary = webClient.DownloadData(api_url + "photo_list_public");
 			string xml = Encoding.UTF8.GetString(binary); // バイナリデータを文字列に変換
 			
 			//XML解析
@@ -141,6 +141,9 @@ namespace PhotozouDownloader
 		
 		//WebClientオブジェクトの作成
 		private WebClient webClient = new WebClient();
+		
+		//APIのURL（環境変数PHOTOZOU_API_URLで変更可）
+		private string api_url = Environment.GetEnvironmentVariable("PHOTOZOU_API_URL") ?? "http://api.photozou.jp/rest/";
 		
 		//ファイルパス用に文字列を置き換え
 		private string ToSafe(string path)
