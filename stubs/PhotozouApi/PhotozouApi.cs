@@ -80,7 +80,7 @@ namespace PhotozouApi
 			if (ok && path == "/rest/user_info")
 				info.Add(new XElement("nick_name", File.ReadAllText(Path.Combine(user_dir, "nick_name.txt")).Trim()));
 			else if (ok && path == "/rest/photo_list_public" && album_id != "" && Directory.Exists(album_dir))
-				foreach (string file in Directory.GetFiles(album_dir).OrderBy(f => f, StringComparer.Ordinal).Take(int.Parse(ctx.Request.QueryString["limit"])))
+				foreach(string file in Directory.GetFiles(album_dir).OrderBy(f => f, StringComparer.Ordinal).Take(int.Parse(ctx.Request.QueryString["limit"])))
 					info.Add(new XElement("photo",
 						new XElement("album_id", album_id),
 						new XElement("photo_title", Path.GetFileNameWithoutExtension(file)),
