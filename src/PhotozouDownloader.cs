@@ -40,6 +40,7 @@ namespace PhotozouDownloader
 			Directory.CreateDirectory(dir_addpath);
 			List<PhotoInfo> p_infos = GetPhotoInfos(user_id, album_id);
 			String filename;
+			HashSet<string> used_names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			
 			//ダウンロード処理
 			int cnt_photo = 0;
@@ -52,6 +53,9 @@ namespace PhotozouDownloader
 				
 				
 				filename = dir_addpath + "\\" + ToSafe(p.title);
+				// A name used before gets the photo's number in front.
+				while (!used_names.Add(filename))
+					filename = dir_addpath + "\\" + cnt_photo + "_" + Path.GetFileName(filename);
 
 				try {
 					webClient.DownloadFile(p.url, filename); // ダウンロード

@@ -85,9 +85,7 @@ namespace PhotozouApi
 						new XElement("album_id", album_id),
 						new XElement("photo_title", Path.GetFileNameWithoutExtension(file)),
 						new XElement("original_image_url", prefix + "photo/" + user_id + "/" + album_id + "/" + Uri.EscapeDataString(Path.GetFileName(file)))));
-			else
-				ok = false;
-			return Encoding.UTF8.GetBytes(new XElement("rsp", new XAttribute("stat", ok ? "ok" : "fail"), info).ToString());
+			return Encoding.UTF8.GetBytes(new XElement("rsp", info).ToString());
 		}
 
 		static void Main(string[] args)

@@ -27,7 +27,7 @@ namespace PhotozouDownloader.Tests
 			Directory.CreateDirectory(Path.Combine(data, "1001", "2001"));
 			File.WriteAllText(Path.Combine(data, "1001", "nick_name.txt"), "山田:花子*");
 			File.WriteAllText(Path.Combine(data, "1001", "2001", "1 夕焼け?.png"), "photo1");
-			File.WriteAllText(Path.Combine(data, "1001", "2001", "2.png"), "photo2");
+			File.WriteAllText(Path.Combine(data, "1001", "2001", "1 夕焼け？.png"), "photo2");
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
 			int port = ((IPEndPoint)free.LocalEndpoint).Port;
@@ -63,7 +63,7 @@ namespace PhotozouDownloader.Tests
 		{
 			Download("1001", false);
 			Assert.Equal("photo1", File.ReadAllText(Path.Combine(album, "1 夕焼け？.png")));
-			Assert.Equal("photo2", File.ReadAllText(Path.Combine(album, "2.png")));
+			Assert.Equal("photo2", File.ReadAllText(Path.Combine(album, "2_1 夕焼け？.png")));
 			Assert.Equal("完了", form.statusLabel.Text);
 		}
 
@@ -72,7 +72,7 @@ namespace PhotozouDownloader.Tests
 		{
 			Download("1001", true);
 			Assert.True(File.Exists(Path.Combine(album, "1 夕焼け？.png")));
-			Assert.False(File.Exists(Path.Combine(album, "2.png")));
+			Assert.False(File.Exists(Path.Combine(album, "2_1 夕焼け？.png")));
 		}
 
 		[Fact]
@@ -82,7 +82,7 @@ namespace PhotozouDownloader.Tests
 			Download("1001", false);
 			string log = File.ReadAllText(Path.Combine(save, "山田：花子＊", "error.txt"), Encoding.GetEncoding("Shift_JIS"));
 			Assert.Contains("/photo/1001/2001/" + Uri.EscapeDataString("1 夕焼け?.png"), log);
-			Assert.True(File.Exists(Path.Combine(album, "2.png")));
+			Assert.True(File.Exists(Path.Combine(album, "2_1 夕焼け？.png")));
 		}
 
 		[Fact]
