@@ -26,9 +26,9 @@ namespace PhotozouDownloader
 		/// <param name="album_id">アルバムID</param>
 		/// <param name="album_name">アルバム名</param>
 		/// <param name="win">ウインドウ</param>
-		public bool DownloadPhotos(string path, string user_id, string album_id, string album_name, Form1 win, string optionalString)
+		public bool DownloadPhotos(string path, string user_id, string album_id, string album_name, Form1 win, string status_prefix)
 		{
-			win.Invoke(new MethodInvoker(delegate{win.SetStatusBarText(optionalString + "アルバム情報を取得中……");}));
+			win.Invoke(new MethodInvoker(delegate{win.SetStatusBarText(status_prefix + "アルバム情報を取得中……");}));
 			string dir_username = path + "\\" + ToSafe(GetUsername(user_id));
 			Directory.CreateDirectory(dir_username);
 			string dir_addpath;
@@ -49,7 +49,7 @@ namespace PhotozouDownloader
 				++cnt_photo;
 				// Invoke waits for the UI thread, so the captured counter still holds this photo's
 				// number when the text is built.
-				win.Invoke(new MethodInvoker(delegate{win.SetStatusBarText(optionalString + "写真:" + cnt_photo + "/" + total_photos);}));
+				win.Invoke(new MethodInvoker(delegate{win.SetStatusBarText(status_prefix + "写真:" + cnt_photo + "/" + total_photos);}));
 				
 				
 				filename = dir_addpath + "\\" + ToSafe(p.title);
